@@ -6,6 +6,7 @@ namespace TwoTechLibraryCE.Utility
 	using System.Diagnostics;
 	using System.Drawing;
 	using System.IO;
+	using System.Runtime.InteropServices;
 	using System.Threading;
 	using System.Windows.Forms;
 
@@ -51,16 +52,25 @@ namespace TwoTechLibraryCE.Utility
 			while (watch.ElapsedMilliseconds < Milliseconds);
 		}
 
-		/// <summary>The free bytes of the file system that holds Path.</summary>
+		// The C library's struct statvfs on 64-bit Linux: the fields read, then the rest.
+		[StructLayout(LayoutKind.Sequential)]
+		private struct StatVfs
+		{
+			public ulong f_bsize, f_frsize, f_blocks, f_bfree, f_bavail;
+			[MarshalAs(UnmanagedType.ByValArray, SizeConst = 9)]
+			public ulong[] rest;
+		}
+
+		[DllImport("libc")]
+		private static extern int statvfs(string path, out StatVfs buf);
+
+		/// <summary>The free bytes of the file system that holds Path, 0 where there is no Path.</summary>
 		public DiskFreeSpace GetDiskFreeSpace(string Path)
 		{
-			string full = System.IO.Path.GetFullPath(Path.Replace('\\', System.IO.Path.DirectorySeparatorChar));
-			DriveInfo holder = null;
-			foreach (DriveInfo drive in DriveInfo.GetDrives())
-				if (full.StartsWith(drive.RootDirectory.FullName) && (holder == null || drive.RootDirectory.FullName.Length > holder.RootDirectory.FullName.Length))
-					holder = drive;
+			StatVfs stat;
+			statvfs(Path.Replace('\\', '/'), out stat);
 			DiskFreeSpace space = new DiskFreeSpace();
-			space.FreeBytesAvailable = holder.AvailableFreeSpace;
+			space.FreeBytesAvailable = (long)(stat.f_bavail * stat.f_frsize);
 			return space;
 		}
 
