@@ -236,6 +236,7 @@ namespace OSUpdaterTests
 			LayComplete();
 			Assert.Equal("System Files Error", Press("btnUpdate", true));
 			Assert.Equal("System files could not be unlocked. Try again.", messages.Last());
+			AssertPackageRestored();
 			Assert.Equal("old NK.BIN", Read("/SystemCF/NK.BIN"));
 			Assert.False(File.Exists("/SystemCF/Apps.dll"));
 		}
