@@ -55,12 +55,9 @@ namespace OSUpdaterTests
 				+ "<add key=\"NewLoader\" value=\"EBOOT.NB0\"/><add key=\"FilesToCopy\" value=\"" + filesToCopy + "\"/>"
 				+ "</appSettings></configuration>");
 			foreach (string name in files)
-				File.WriteAllText(Package + name, "new " + name);
-			if (File.Exists(Package + "LOADEREXE"))
-			{
-				File.WriteAllText(Package + "LOADEREXE", "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/loader-args.txt\"\n");
+				File.WriteAllText(Package + name, name == "LOADEREXE" ? "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/loader-args.txt\"\n" : "new " + name);
+			if (files.Contains("LOADEREXE"))
 				Run("chmod", "+x " + Package + "LOADEREXE");
-			}
 		}
 
 		private void LayComplete()
