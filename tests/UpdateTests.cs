@@ -227,6 +227,22 @@ namespace OSUpdaterTests
 		}
 
 		[Fact]
+		public void UpdateWhoseCopyFillsTheSystemFolderReverts()
+		{
+			// The config asks for less room than Apps.dll takes.
+			Run("mount", "-t tmpfs -o size=1m tmpfs /SystemCF");
+			mounted = true;
+			File.WriteAllText("/SystemCF/NK.BIN", "old NK.BIN");
+			Lay("5.3.4", 1000, "Apps.dll:", "LOADEREXE", "OSFILE", "EBOOT.NB0");
+			File.WriteAllBytes(Package + "Apps.dll", new byte[2000000]);
+			Assert.Equal("Update Failed.", Press("btnUpdate", true));
+			Assert.Equal("old NK.BIN", Read("/SystemCF/NK.BIN"));
+			Assert.Equal("locked", Read(Package + "JET1"));
+			Assert.True(((Button)Field("btnUpdate")).Enabled);
+			AssertPackageRestored();
+		}
+
+		[Fact]
 		public void UpdateRefusedTheUnlockStops()
 		{
 			File.Delete(Package + "JET1");

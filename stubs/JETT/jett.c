@@ -1,6 +1,7 @@
 /*
- * Stand-in for the JETT handheld's native side: coredll.dll (CreateFile, DeviceIoControl) and
- * Jettce.dll (GetNkBinVersion). The build compiles this file as libcoredll.so and libJettce.so.
+ * Stand-in for the JETT handheld's native side: coredll.dll (CreateFile, DeviceIoControl,
+ * CloseHandle) and Jettce.dll (GetNkBinVersion). The build compiles this file as libcoredll.so and
+ * libJettce.so.
  * The device "JET1:" is the file that JETT_DEVICE names: the image lock ioctls write "locked" or
  * "unlocked" into it. GetNkBinVersion returns the number in JETT_NKBIN_VERSION (such as 0x5010203),
  * 0 when it is unset.
@@ -36,6 +37,11 @@ int DeviceIoControl(intptr_t device, unsigned code, void *in, unsigned in_size, 
 	if (device < 0 || ftruncate(device, 0) != 0)
 		return 0;
 	return pwrite(device, state, strlen(state), 0) == (ssize_t)strlen(state);
+}
+
+int CloseHandle(intptr_t device)
+{
+	return close(device) == 0;
 }
 
 int GetNkBinVersion(void)
